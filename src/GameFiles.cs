@@ -76,7 +76,8 @@ namespace GTAAdvanceLauncher
                     "16 MiB, SHA-1 " + RomSha1 + ". The file you picked has SHA-1 " + Sha1(bytes) + ".";
             // The ROM is only written once the hash matches, so an existing good ROM is never
             // replaced by a wrong file.
-            File.WriteAllBytes(RomPath, bytes);
+            try { File.WriteAllBytes(RomPath, bytes); }
+            catch (Exception e) { return "Could not store the file: " + e.Message; }
             return null;
         }
 
@@ -112,7 +113,8 @@ namespace GTAAdvanceLauncher
                 return "A GBA BIOS dump is exactly " + BiosSize + " bytes; that file has " + bytes.Length + ".";
             if (Sha1(bytes) != BiosSha1)
                 return "That BIOS dump is not the one the game expects (SHA-1 " + BiosSha1 + ").";
-            File.WriteAllBytes(BiosPath, bytes);
+            try { File.WriteAllBytes(BiosPath, bytes); }
+            catch (Exception e) { return "Could not store the file: " + e.Message; }
             return null;
         }
 
@@ -136,8 +138,8 @@ namespace GTAAdvanceLauncher
                         // that installs ends the search.
                         if (InstallRom(f) == null) break;
                     }
-                // Any IO error ends the search silently; the user can still pick the files by
-                // hand.
+                // Any other IO error ends the search silently; the user can still pick the files
+                // by hand.
                 if (!BiosReady())
                     foreach (var f in Directory.GetFiles(Dir, "*.bin"))
                     {

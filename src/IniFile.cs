@@ -13,14 +13,15 @@ namespace GTAAdvanceLauncher
     {
         private readonly string _path;
         private readonly List<string> _lines = new List<string>();
+        private bool _unreadable;
 
         public IniFile(string name)
         {
             _path = Path.Combine(GameFiles.Dir, name);
-            // A missing or unreadable file starts empty, and Save then writes only the keys that
-            // were set.
+            // A missing file starts empty, and Save then writes only the keys that were set. An
+            // unreadable one starts empty too, but Save then leaves it as it is.
             try { if (File.Exists(_path)) _lines.AddRange(File.ReadAllLines(_path)); }
-            catch { }
+            catch { _unreadable = true; }
         }
 
         /// <summary>
@@ -68,7 +69,9 @@ namespace GTAAdvanceLauncher
 
         public void Save()
         {
-            // Writes UTF-8 without a BOM. A failed write is ignored and the settings are lost.
+            // Writes UTF-8 without a BOM. A failed write is ignored and the settings are lost. A
+            // file that could not be read is not written, so its other settings are kept.
+            if (_unreadable) return;
             try { File.WriteAllLines(_path, _lines, new UTF8Encoding(false)); }
             catch { }
         }
