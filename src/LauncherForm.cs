@@ -15,10 +15,10 @@ namespace GTAAdvanceLauncher
     sealed class LauncherForm : Form
     {
         /// <summary>
-        /// For example, at 144 dpi _s is 1.5, so P(960) is 1440 pixels.
+        /// For example, at 144 dpi _scale is 1.5, so P(960) is 1440 pixels.
         /// </summary>
-        private readonly float _s;           // DPI scale this window was laid out at
-        private int P(int v) { return (int)Math.Round(v * _s); }   // logical → pixels
+        private readonly float _scale;       // DPI scale this window was laid out at
+        private int P(int v) { return (int)Math.Round(v * _scale); }   // logical → pixels
 
         private readonly MapScene _scene;
 
@@ -43,7 +43,7 @@ namespace GTAAdvanceLauncher
         {
             // Every coordinate in this file is in logical (96-dpi) units,
             // turned into pixels by P().
-            using (var probe = CreateGraphics()) _s = probe.DpiX / 96f;
+            using (var probe = CreateGraphics()) _scale = probe.DpiX / 96f;
             // P() already scales every size, so automatic scaling is off; with it on, everything
             // would be scaled twice.
             AutoScaleMode = AutoScaleMode.None;
@@ -61,7 +61,7 @@ namespace GTAAdvanceLauncher
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             // The map is the background of the whole window.
-            _scene = new MapScene(_s) { Dock = DockStyle.Fill, PaintOver = PaintOver };
+            _scene = new MapScene(_scale) { Dock = DockStyle.Fill, PaintOver = PaintOver };
             // The card and the update panel are children of the scene, so they draw on top of the
             // map.
             Controls.Add(_scene);

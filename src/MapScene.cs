@@ -10,7 +10,7 @@ namespace GTAAdvanceLauncher
     /// </summary>
     sealed class MapScene : Control
     {
-        private readonly float _s;   // DPI scale, as in LauncherForm
+        private readonly float _scale; // DPI scale, as in LauncherForm
         private readonly Image _map = Art("map.png");
         private readonly Timer _timer = new Timer { Interval = 33 };
         private float _pan;          // pixels from the map's left edge
@@ -24,7 +24,7 @@ namespace GTAAdvanceLauncher
 
         public MapScene(float scale)
         {
-            _s = scale;
+            _scale = scale;
             Logo = Art("logo.png");
             // Double-buffered, so the pan does not flicker. Invalidate leaves the children alone,
             // so the card and the update panel are not redrawn on every step.
@@ -34,7 +34,7 @@ namespace GTAAdvanceLauncher
             {
                 // Half a logical unit a step, about 15 a second; it turns at either edge.
                 float spare = MapSize().Width - Width;
-                _pan += _dir * 0.5f * _s;
+                _pan += _dir * 0.5f * _scale;
                 if (_pan >= spare || _pan <= 0) { _pan = Math.Max(0, Math.Min(spare, _pan)); _dir = -_dir; }
                 Invalidate();
             };
@@ -45,7 +45,7 @@ namespace GTAAdvanceLauncher
         /// <summary>The map at its 96-dpi size times the scale, but never smaller than the scene.</summary>
         private SizeF MapSize()
         {
-            float zoom = Math.Max(_s, Math.Max((float)Width / _map.Width, (float)Height / _map.Height));
+            float zoom = Math.Max(_scale, Math.Max((float)Width / _map.Width, (float)Height / _map.Height));
             return new SizeF(_map.Width * zoom, _map.Height * zoom);
         }
 
